@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ServiceMonitor.UI;
+
+public partial class App : Application
+{
+}
