@@ -360,6 +360,19 @@ public static class ServiceEventHistory
                     summary.TimesNeedingAttention++;
                     break;
 
+                case ServiceEventKind.StoppedByUser:
+                    summary.LastStopCause = record.Message;
+                    break;
+
+                case ServiceEventKind.StillStopped:
+                    // The repeat carries the original downtime in its own message. Add the time
+                    // since that repeat, so the figure keeps growing between repeats.
+                    var quoted = ParseDuration(record.Message);
+                    summary.CurrentlyDownFor = quoted > TimeSpan.Zero
+                        ? quoted + (now - record.Timestamp)
+                        : now - record.Timestamp;
+                    break;
+
                 case ServiceEventKind.Started:
                     // Every Started record counts as an outage, even when no duration can be found
                     // for it.
@@ -380,6 +393,7 @@ public static class ServiceEventHistory
                     // Only Started closes an outage; Restarted and Recovered leave downSince as it
                     // is.
                     downSince.Remove(record.ServiceName);
+                    summary.CurrentlyDownFor = null;
                     break;
             }
 

@@ -14,4 +14,8 @@ public sealed record ServiceEventRecord
     /// recognised.
     /// </summary>
     public string Message { get; init; } = "";
+
+    /// <summary>The kind in words, e.g. "restart scheduled".</summary>
+    public string KindText =>
+        System.Text.RegularExpressions.Regex.Replace(Kind.ToString(), "(?<=[a-z])(?=[A-Z])", " ").ToLowerInvariant();
 }

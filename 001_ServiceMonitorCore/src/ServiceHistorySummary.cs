@@ -56,4 +56,20 @@ public sealed class ServiceHistorySummary
 
     /// <summary>Completed outages only — an open one is not a count yet.</summary>
     public int Outages { get; set; }
+
+    /// <summary>What the service is doing now; set by <see cref="ServiceEventHistory.Summarise"/>.</summary>
+    public ServiceCurrentState? State { get; set; }
+
+    public ServiceHealth Health => State?.Health ?? ServiceHealth.Unknown;
+
+    public string TotalDowntimeText => Durations.Describe(TotalDowntime);
+
+    public string LongestOutageText => Durations.Describe(LongestOutage);
+
+    public string CurrentlyDownText => CurrentlyDownFor is { } span ? Durations.Describe(span) : "-";
+
+    public string LastCrashText => LastCrash?.ToString("yyyy-MM-dd HH:mm") ?? "-";
+
+    /// <summary>Why the service is judged as it is now.</summary>
+    public string Assessment => State?.Reason ?? "no state-changing events in this period";
 }

@@ -120,13 +120,9 @@ public partial class HistoryWindow : Window
 
     /// <summary>The events that mean something went wrong.</summary>
     static bool IsProblem(ServiceEventKind kind) => kind is
-        ServiceEventKind.CrashedDuringRecovery or
-        ServiceEventKind.CrashedNoRecovery or
-        ServiceEventKind.RecoveryKeptFailing or
-        ServiceEventKind.RecoveryTakenAsIs or
-        ServiceEventKind.ExcessiveRestarts or
-        ServiceEventKind.ServiceDisappeared or
-        ServiceEventKind.ServicePaused;
+        ServiceEventKind.Crashed or
+        ServiceEventKind.RestartFailed or
+        ServiceEventKind.AwaitingIntervention;
 
     void RefreshButton_Click(object sender, RoutedEventArgs e) => Reload();
 

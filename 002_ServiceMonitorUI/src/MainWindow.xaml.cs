@@ -95,9 +95,9 @@ public partial class MainWindow : Window
                 ServiceMonitorStatus.RestartPending =>
                     ss.PendingRestartUtc is { } at ? $"Restart at {at.ToLocalTime():HH:mm:ss}" : "Restart pending",
                 ServiceMonitorStatus.Restarted => "Restarted",
-                ServiceMonitorStatus.NeedsAttention => "NEEDS ATTENTION",
+                ServiceMonitorStatus.AwaitingIntervention => "NEEDS ATTENTION",
                 ServiceMonitorStatus.StoppedByUser => "Stopped by user",
-                ServiceMonitorStatus.StoppedPending => "Stopped - checking",
+                ServiceMonitorStatus.CheckingStop => "Stopped - checking",
                 _ => ss.Status.ToString(),
             };
             row.LastMessage = ss.LastMessage ?? string.Empty;

@@ -24,6 +24,32 @@ public sealed record ScmCrashRecord(DateTime TimeUtc, int EventId)
 }
 
 /// <summary>
+/// Finds the Service Control Manager's crash records (7031/7032) for a service in the System log.
+/// </summary>
+public sealed class ScmCrashEvents : ICrashDetector
+{
+    public ScmCrashRecord? FindCrash(string displayName, string serviceName, DateTime afterUtc)
+    {
+        var xpath = "*[System[Provider[@Name='Service Control Manager'] and (EventID=7031 or EventID=7032)"
+                  + $" and TimeCreated[@SystemTime>='{afterUtc:o}']]]";
+        using var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName, xpath) { ReverseDirection = true });
+        for (var record = reader.ReadEvent(); record is not null; record = reader.ReadEvent())
+        {
+            using (record)
+            {
+                // Property 0 is the service as SCM names it: its display name or its service name.
+                var affected = record.Properties.Count > 0 ? record.Properties[0].Value?.ToString() : null;
+                if (string.Equals(affected, displayName, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(affected, serviceName, StringComparison.OrdinalIgnoreCase))
+                    return new ScmCrashRecord((record.TimeCreated ?? DateTime.Now).ToUniversalTime(), record.Id);
+            }
+        }
+
+        return null;
+    }
+}
+
+/// <summary>
 /// A file in the service's own directory that is being executed (BinaryPathName target) or
 /// loaded (loaded module) — i.e. genuinely part of the service executable's footprint. A
 /// matching Version_Info diff on such a file is worth a notification; on anything else (a log
