@@ -11,7 +11,7 @@ namespace ServiceMonitor.Core;
 public sealed class EmailSender
 {
     public Task SendAsync(SmtpSettings smtp, string subject, string body, CancellationToken cancellationToken = default) =>
-        SendAsync(smtp, subject, body, _ => { }, null, null, cancellationToken);
+        DeliverAsync(smtp, subject, body, _ => { }, null, null, cancellationToken);
 
     /// <summary>
     /// Sends the same mail as <see cref="SendAsync(SmtpSettings, string, string, CancellationToken)"/>,
@@ -20,9 +20,9 @@ public sealed class EmailSender
     /// <param name="timeout">How long one network operation may take; <c>null</c> keeps the client's default.</param>
     public Task RunDiagnosticAsync(SmtpSettings smtp, string subject, string body, Action<string> log,
         TimeSpan? timeout, CancellationToken cancellationToken) =>
-        SendAsync(smtp, subject, body, log, new ConversationLog(log), timeout, cancellationToken);
+        DeliverAsync(smtp, subject, body, log, new ConversationLog(log), timeout, cancellationToken);
 
-    private static async Task SendAsync(SmtpSettings smtp, string subject, string body, Action<string> log,
+    private static async Task DeliverAsync(SmtpSettings smtp, string subject, string body, Action<string> log,
         IProtocolLogger? conversation, TimeSpan? timeout, CancellationToken cancellationToken)
     {
         var message = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = body } };
