@@ -367,10 +367,8 @@ public static class ServiceEventHistory
                 case ServiceEventKind.StillStopped:
                     // The repeat carries the original downtime in its own message. Add the time
                     // since that repeat, so the figure keeps growing between repeats.
-                    var quoted = ParseDuration(record.Message);
-                    summary.CurrentlyDownFor = quoted > TimeSpan.Zero
-                        ? quoted + (now - record.Timestamp)
-                        : now - record.Timestamp;
+                    // ParseDuration gives zero when the message quotes none.
+                    summary.CurrentlyDownFor = ParseDuration(record.Message) + (now - record.Timestamp);
                     break;
 
                 case ServiceEventKind.Started:
