@@ -181,4 +181,20 @@ public class CoreTests : TempDataFolder
         Assert.True(Cli.IsCommandLine(["install"]));
         Assert.False(Cli.IsCommandLine([]));
     }
+
+    [Theory]
+    [InlineData("Install-Service.bat", "install register start")]
+    [InlineData("Upgrade-Service.bat", "stop install register start")]
+    public void Package_scripts_run_cli_commands_in_order_and_stop_at_a_failure(string script, string commands)
+    {
+        var lines = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, script));
+        var steps = lines.Select((line, i) => (line, i)).Where(s => s.line.StartsWith("\"%UI%\" ")).ToArray();
+
+        Assert.Equal(commands.Split(' '), steps.Select(s => s.line.Split(' ')[1]));
+        foreach (var (line, i) in steps)
+        {
+            Assert.Equal("if errorlevel 1 goto stepfailed", lines[i + 1]);
+            Assert.Equal(ExitCodes.Done, Cli.Run([line.Split(' ')[1]], TextWriter.Null, new RecordingActions(succeeds: true), isAdministrator: true));
+        }
+    }
 }
