@@ -38,7 +38,11 @@ public static class ServiceEventHistory
 
             try
             {
-                foreach (string line in File.ReadLines(path))
+                // Shared for writing and deleting, so the service can still append and roll the log
+                // while it is read.
+                using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read,
+                    FileShare.ReadWrite | FileShare.Delete));
+                while (reader.ReadLine() is { } line)
                 {
                     // Lines that fail to parse are dropped silently, so one torn or hand-edited
                     // line does not lose the rest of the file.
@@ -232,9 +236,9 @@ public static class ServiceEventHistory
         var kind = ServiceEventKind.Info;
         string message = rest;
         int colon = rest.IndexOf(':');
-        // colon > 0 rejects a leading colon. An unknown word before the colon leaves the kind as
-        // Info and keeps the whole text as the message.
-        if (colon > 0 && Enum.TryParse(rest[..colon], ignoreCase: true, out ServiceEventKind parsed))
+        // colon > 0 rejects a leading colon. An unknown word before the colon, or a number such as
+        // a clock time, leaves the kind as Info and keeps the whole text as the message.
+        if (colon > 0 && char.IsLetter(rest[0]) && Enum.TryParse(rest[..colon], ignoreCase: true, out ServiceEventKind parsed))
         {
             kind = parsed;
             message = rest[(colon + 1)..].Trim();

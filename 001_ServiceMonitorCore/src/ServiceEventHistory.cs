@@ -46,9 +46,12 @@ public static class ServiceEventHistory
 
             try
             {
-                // ReadLines streams the file, so an IOException partway through keeps the lines
-                // already added.
-                foreach (var line in File.ReadLines(path))
+                // The reader streams the file, so an IOException partway through keeps the lines
+                // already added. It shares writing and deleting, so the service can still append
+                // and roll the log while it is read.
+                using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read,
+                    FileShare.ReadWrite | FileShare.Delete));
+                while (reader.ReadLine() is { } line)
                 {
                     // Lines that do not parse are skipped silently.
                     if (TryParse(line, out var record) && record.Timestamp >= since)
@@ -128,6 +131,7 @@ public static class ServiceEventHistory
             .ToList();
 
         // The newest event that decides "up" or "down" wins; informational ones are skipped.
+        var stillStoppedSeen = false;
         for (var i = 0; i < newestFirst.Count; i++)
         {
             var record = newestFirst[i];
@@ -136,6 +140,16 @@ public static class ServiceEventHistory
                             or ServiceEventKind.StopCause
                             or ServiceEventKind.Heartbeat)
                 continue;
+
+            // A still-stopped report repeats the deliberate stop below it, which decides. Any other
+            // older record is outranked by it: the state after the loop takes the report.
+            if (record.Kind == ServiceEventKind.StillStopped)
+            {
+                stillStoppedSeen = true;
+                continue;
+            }
+            if (stillStoppedSeen && record.Kind != ServiceEventKind.StoppedByUser)
+                break;
 
             // Computed for every deciding record, although only the down cases use it. It is
             // negative when a record is stamped later than now, and Describe then renders "-".
@@ -232,9 +246,9 @@ public static class ServiceEventHistory
 
         // Reported as still stopped, with nothing later deciding otherwise.
         var silent = newestFirst.FirstOrDefault(r => r.Kind == ServiceEventKind.StillStopped);
-        // Reached only when no record of a kind handled above exists at all. The loop passes over
-        // StillStopped and any other unhandled kind, and FirstOrDefault picks the newest
-        // StillStopped.
+        // Reached when no record of a kind handled above exists at all, or when a StillStopped is
+        // newer than the deciding record and that is not a StoppedByUser. FirstOrDefault picks the
+        // newest StillStopped.
         if (silent is not null)
         {
             // The outage adds the duration quoted in the message to the time since it was logged.
@@ -494,8 +508,9 @@ public static class ServiceEventHistory
 
         var colon = rest.IndexOf(':');
         // A leading colon, or a word before the colon that is not a kind name, leaves the whole
-        // text as an Info message. Kind names match regardless of case.
-        if (colon > 0 && Enum.TryParse(rest[..colon], true, out ServiceEventKind parsed))
+        // text as an Info message. Kind names match regardless of case; numbers such as a clock
+        // time are not kind names.
+        if (colon > 0 && char.IsLetter(rest[0]) && Enum.TryParse(rest[..colon], true, out ServiceEventKind parsed))
         {
             kind = parsed;
             message = rest[(colon + 1)..].Trim();

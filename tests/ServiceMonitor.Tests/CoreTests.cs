@@ -54,10 +54,13 @@ public class CoreTests : TempDataFolder
         log.Write("Spooler", ServiceEventKind.Crashed, "exited with code 1");
         log.Write("Spooler", ServiceEventKind.AwaitingIntervention, "crashed 3 times\nwithin 60 minutes");
         log.Write("Audio", ServiceEventKind.StoppedByUser, "stopped by user CORP\\alice");
+        // A line without a kind word whose text starts with a clock time reads as Info.
+        File.AppendAllText(log.FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - Audio - 11:58 restarted by hand\n");
 
         var records = ServiceEventHistory.Load(DateTime.MinValue, dir);
-        Assert.Equal(4, records.Count);
+        Assert.Equal(5, records.Count);
         Assert.Equal("crashed 3 times within 60 minutes", records[2].Message);
+        Assert.Equal((ServiceEventKind.Info, "11:58 restarted by hand"), (records[4].Kind, records[4].Message));
 
         var summaries = ServiceEventHistory.Summarise(records, DateTime.Now.AddSeconds(1));
         Assert.Equal(["Spooler", "Audio"], summaries.Select(s => s.ServiceName));
@@ -85,6 +88,8 @@ public class CoreTests : TempDataFolder
             At(TimeSpan.FromMinutes(50), ServiceEventKind.StoppedByUser, "stopped during Windows Update"),
             At(TimeSpan.FromMinutes(10), ServiceEventKind.StillStopped, "still stopped, down for 40 minutes"),
             At(TimeSpan.FromDays(1), ServiceEventKind.Started, "back in service after 90 minutes", "Audio"),
+            At(TimeSpan.FromDays(2), ServiceEventKind.Started, "back in service after 1 minutes", "Fax"),
+            At(TimeSpan.FromMinutes(5), ServiceEventKind.StillStopped, "still stopped, down for 3 days", "Fax"),
         ], now).ToDictionary(s => s.ServiceName);
 
         var spooler = summary["Spooler"];
@@ -94,6 +99,13 @@ public class CoreTests : TempDataFolder
         Assert.Equal(TimeSpan.FromMinutes(50), spooler.CurrentlyDownFor);
         Assert.Equal("50m", spooler.CurrentlyDownText);
         Assert.Equal("stopped during Windows Update", spooler.LastStopCause);
+        // The deliberate stop decides over the still-stopped report that repeats it.
+        Assert.Equal(ServiceHealth.Healthy, spooler.Health);
+
+        // A still-stopped report decides over an older start when its stop is not loaded.
+        var fax = summary["Fax"].State!;
+        Assert.Equal((ServiceHealth.Degraded, true), (fax.Health, fax.IsDown));
+        Assert.Equal(TimeSpan.FromDays(3) + TimeSpan.FromMinutes(5), fax.DownFor);
 
         // With no opening event loaded, the outage comes from the message; a Started clears "down now".
         var audio = summary["Audio"];
