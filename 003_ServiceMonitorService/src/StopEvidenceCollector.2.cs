@@ -68,9 +68,10 @@ public sealed class StopEvidenceCollector : IStopEvidenceCollector
 
                 var state = Property(record, 1) ?? "stopped";
                 var account = ResolveAccount(record.UserId);
-                // A 7036 written by SYSTEM or a service account stays Unknown, so it is kept as
-                // evidence but can never decide the cause by itself.
-                var kind = IsHumanAccount(account) ? StopCauseKind.UserAction : StopCauseKind.Unknown;
+                // A 7036 written by SYSTEM or a service account, or one for any state but stopped,
+                // stays Unknown, so it is kept as evidence but can never decide the cause by itself.
+                var kind = IsHumanAccount(account) && state.Equals("stopped", StringComparison.OrdinalIgnoreCase)
+                    ? StopCauseKind.UserAction : StopCauseKind.Unknown;
 
                 return new StopEvidence(
                     Local(record), $"Service Control Manager 7036", kind,
@@ -224,7 +225,7 @@ public sealed class StopEvidenceCollector : IStopEvidenceCollector
 
         using var reader = new EventLogReader(query);
         var taken = 0;
-        for (var record = reader.ReadEvent(); record is not null && taken < MaxPerQuery; record = reader.ReadEvent())
+        for (var record = reader.ReadEvent(); record is not null && taken < MaxPerQuery; record = taken < MaxPerQuery ? reader.ReadEvent() : null)
         {
             using (record)
             {

@@ -51,18 +51,20 @@ public sealed class StopEvidenceCollector : IStopEvidenceCollector
             start = end - MaxWindow;
         }
 
-        // When the window spans the current boot, evidence is bounded by the boot time.
+        // When the window spans the current boot, crash evidence is bounded by the boot time; the
+        // shutdown records from before it still explain the stop.
         var bootFloor = DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64);
         // TickCount64 is milliseconds since boot, so bootFloor is roughly when the machine
-        // started. When the clamp applies, the start is never earlier than that boot.
+        // started. When the clamp applies, the crash start is never earlier than that boot.
+        var crashStart = start;
         if (toUtc > bootFloor && start < bootFloor)
         {
-            start = bootFloor;
+            crashStart = bootFloor;
         }
 
         // Only the crash queries use this later start. A crash record before crashFloorUtc is not
         // accepted, while the other sources still use the full window.
-        var crashStart = crashFloorUtc is { } floor && floor > start ? floor : start;
+        crashStart = crashFloorUtc is { } floor && floor > crashStart ? floor : crashStart;
 
         // Each source is wrapped separately. An unreadable log or a query error becomes a single
         // note and does not stop the remaining sources.
@@ -123,8 +125,10 @@ public sealed class StopEvidenceCollector : IStopEvidenceCollector
                     var state = Property(record, 1) ?? "stopped";
                     var actor = ResolveAccount(record.UserId);
                     // 7036 has no actor field of its own, so the security principal on
-                    // the record is all there is; service accounts do not count as a user.
-                    var cause = IsHumanAccount(actor) ? StopCauseKind.UserAction : StopCauseKind.Unknown;
+                    // the record is all there is; service accounts do not count as a user,
+                    // and only a stop is a person stopping it.
+                    var cause = IsHumanAccount(actor) && state.Equals("stopped", StringComparison.OrdinalIgnoreCase)
+                        ? StopCauseKind.UserAction : StopCauseKind.Unknown;
 
                     return new StopEvidence(Local(record), "Service Control Manager 7036", cause,
                         $"service entered the {state} state", actor);
@@ -293,7 +297,7 @@ public sealed class StopEvidenceCollector : IStopEvidenceCollector
         var taken = 0;
         // The cap counts accepted items only. Records rejected by the projection do not use up the
         // 40.
-        for (var record = reader.ReadEvent(); record is not null && taken < MaxPerQuery; record = reader.ReadEvent())
+        for (var record = reader.ReadEvent(); record is not null && taken < MaxPerQuery; record = taken < MaxPerQuery ? reader.ReadEvent() : null)
         {
             // Every record read is disposed, including ones that are skipped.
             using (record)
