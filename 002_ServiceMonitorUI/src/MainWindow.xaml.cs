@@ -66,8 +66,12 @@ public partial class MainWindow : Window
     private void RefreshStatuses()
     {
         // Case-insensitive to match the lookup in LoadServices.
-        var statusByName = ServiceController.GetServices()
+        var services = ServiceController.GetServices();
+        var statusByName = services
             .ToDictionary(s => s.ServiceName, s => s.Status.ToString(), StringComparer.OrdinalIgnoreCase);
+        // As in LoadServices, each controller is disposed once its status has been copied.
+        foreach (var svc in services)
+            svc.Dispose();
         // Re-read the monitor's per-service status on every refresh so the "Monitor status"
         // column stays current without reloading the whole grid.
         var state = ConfigStore.LoadState();
