@@ -204,18 +204,18 @@ public static class ServiceEventHistory
                     // A grace of TimeSpan.MaxValue means a deliberate stop never becomes Degraded.
                     // With the 4-hour default, a service stopped 5 hours ago becomes Degraded.
                     // IsDown stays true either way.
-                    var deliberate = grace != TimeSpan.MaxValue && downFor > grace;
-                        return new ServiceCurrentState
-                        {
-                            ServiceName    = serviceName,
-                            Health         = deliberate ? ServiceHealth.Degraded : ServiceHealth.Healthy,
+                    var overdue = grace != TimeSpan.MaxValue && downFor > grace;
+                    return new ServiceCurrentState
+                    {
+                        ServiceName    = serviceName,
+                        Health         = overdue ? ServiceHealth.Degraded : ServiceHealth.Healthy,
                         DecidedBy      = record.Kind,
                         DecidedAt      = record.Timestamp,
                         IsDown         = true,
                         IsDeliberate   = true,
                         DownFor        = downFor,
                         StopCause      = record.Message,
-                        Reason         = deliberate
+                        Reason         = overdue
                             ? $"stopped cleanly but has been down {Durations.Describe(downFor)}"
                             : "stopped cleanly and deliberately left alone",
                     };
@@ -245,11 +245,11 @@ public static class ServiceEventHistory
         }
 
         // Reported as still stopped, with nothing later deciding otherwise.
-        var silent = newestFirst.FirstOrDefault(r => r.Kind == ServiceEventKind.StillStopped);
+        var stillStopped = newestFirst.FirstOrDefault(r => r.Kind == ServiceEventKind.StillStopped);
         // Reached when no record of a kind handled above exists at all, or when a StillStopped is
         // newer than the deciding record and that is not a StoppedByUser. FirstOrDefault picks the
         // newest StillStopped.
-        if (silent is not null)
+        if (stillStopped is not null)
         {
             // The outage adds the duration quoted in the message to the time since it was logged.
             // For example, logged 3 minutes ago saying "down for 5 minutes" gives 8 minutes.
@@ -258,9 +258,9 @@ public static class ServiceEventHistory
                 ServiceName = serviceName,
                 Health      = ServiceHealth.Degraded,
                 DecidedBy   = ServiceEventKind.StillStopped,
-                DecidedAt   = silent.Timestamp,
+                DecidedAt   = stillStopped.Timestamp,
                 IsDown      = true,
-                DownFor     = now - silent.Timestamp + ParseDuration(silent.Message),
+                DownFor     = now - stillStopped.Timestamp + ParseDuration(stillStopped.Message),
                 Reason      = "reported still down, with no later event to say it came back",
             };
         }
@@ -269,8 +269,8 @@ public static class ServiceEventHistory
         return new ServiceCurrentState
         {
             ServiceName = serviceName,
-                Health   = ServiceHealth.Unknown,
-                DecidedBy = ServiceEventKind.Info,
+            Health   = ServiceHealth.Unknown,
+            DecidedBy = ServiceEventKind.Info,
             IsDown   = false,
             Reason   = "no state-changing events in this period",
         };
