@@ -12,13 +12,13 @@ public static class MonitorServiceManager
     /// <summary>The installation folder containing the UI and service this program runs from.</summary>
     private static Installation Here => new(AppContext.BaseDirectory);
 
-    public static string ServiceExePath => Path.Combine(AppContext.BaseDirectory, "ServiceMonitor.Service.exe");
+    public static string ServiceExePath => Path.Combine(AppContext.BaseDirectory, ProductInfo.ServiceExeName);
 
     public static ServiceControllerStatus? GetStatus()
     {
         // Only InvalidOperationException, the not-installed case, maps to null; any other
         // exception reaches the caller.
-        try { using var sc = new ServiceController("PRIROBEXServiceMonitor"); return sc.Status; }
+        try { using var sc = new ServiceController(ProductInfo.ServiceName); return sc.Status; }
         catch (InvalidOperationException) { return null; }
     }
 
