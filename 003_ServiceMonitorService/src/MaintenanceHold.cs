@@ -110,7 +110,7 @@ public sealed class MaintenanceHold : IMaintenanceHold
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
             return false;
         }
-        catch (IOException exception) when (unchecked((uint)(exception.HResult & 0xFFFF)) is 32 or 33)
+        catch (IOException exception) when ((exception.HResult & 0xFFFF) is 32 or 33)
         {
             // The low 16 bits of the HResult carry the Win32 code: 32 is a sharing violation and
             // 33 a lock violation.
