@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         {
             // A service uninstalled since the last full load keeps its row, marked "Removed",
             // until Refresh rebuilds the grid.
-            row.CurrentStatus = statusByName.TryGetValue(row.ServiceName, out var s) ? s : "Removed";
+            row.CurrentStatus = statusByName.TryGetValue(row.ServiceName, out var status) ? status : "Removed";
             ApplyMonitorState(row, state);
         }
     }
@@ -91,20 +91,20 @@ public partial class MainWindow : Window
     {
         // Rows that are not ticked ignore any state entry, so unticking blanks both monitor
         // columns on the next refresh.
-        if (row.IsMonitored && state.Services.TryGetValue(row.ServiceName, out var ss))
+        if (row.IsMonitored && state.Services.TryGetValue(row.ServiceName, out var serviceState))
         {
-            row.MonitorStatus = ss.Status switch
+            row.MonitorStatus = serviceState.Status switch
             {
                 ServiceMonitorStatus.Ok => "OK",
                 ServiceMonitorStatus.RestartPending =>
-                    ss.PendingRestartUtc is { } at ? $"Restart at {at.ToLocalTime():HH:mm:ss}" : "Restart pending",
+                    serviceState.PendingRestartUtc is { } at ? $"Restart at {at.ToLocalTime():HH:mm:ss}" : "Restart pending",
                 ServiceMonitorStatus.Restarted => "Restarted",
                 ServiceMonitorStatus.AwaitingIntervention => "NEEDS ATTENTION",
                 ServiceMonitorStatus.StoppedByUser => "Stopped by user",
                 ServiceMonitorStatus.CheckingStop => "Stopped - checking",
-                _ => ss.Status.ToString(),
+                _ => serviceState.Status.ToString(),
             };
-            row.LastMessage = ss.LastMessage ?? string.Empty;
+            row.LastMessage = serviceState.LastMessage ?? string.Empty;
         }
         else
         {
