@@ -52,7 +52,7 @@ public sealed class ScmCrashEvents : ICrashDetector
 /// <summary>
 /// A file in the service's own directory that is being executed (BinaryPathName target) or
 /// loaded (loaded module) — i.e. genuinely part of the service executable's footprint. A
-/// matching Version_Info diff on such a file is worth a notification; on anything else (a log
+/// matching VERSIONINFO diff on such a file is worth a notification; on anything else (a log
 /// file, a plugin, a data file) it is not.
 /// </summary>
 public sealed record ServiceExecutable(string Path, string Version)
